@@ -1,0 +1,8 @@
+namespace Speech_Recog
+{
+    public enum RecordingState
+    {
+        Stopped,
+        Monitoring
+    }
+}
