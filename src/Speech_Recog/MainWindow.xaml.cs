@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -75,6 +76,7 @@ namespace Speech_Recog
             mp1Slider.Value = (int)audioRecorder.MicrophoneLevel;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)] // the timer and the recording thread share these fields
         private void OnRecorderMaximumCalculated(object sender, MaxSampleEventArgs e)
         {
             float deviceLevel = Math.Max(e.MaxSample, Math.Abs(e.MinSample)) * 100.0f;
@@ -107,19 +109,23 @@ namespace Speech_Recog
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void WaveIn_DataAvailable(object sender, WaveInEventArgs e)
         {
             waveBuffer.AddSamples(e.Buffer, 0, e.BytesRecorded);
 
-            int bytesReaded = waveBuffer.BufferedBytes;
+            int bytesReaded = Math.Min(waveBuffer.BufferedBytes, m_recordingBuf.Length - m_bufSize);
             waveBuffer.Read(m_recordingBuf, m_bufSize, bytesReaded);
             m_bufSize += bytesReaded;
 
             waveBuffer.ClearBuffer();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Timer1_Tick(object sender, EventArgs e)
         {
+            if (sender != m_timer) return; // speech went on and cancelled this stop
+
             m_recording = false;
 
             if (m_timer != null)
@@ -283,12 +289,11 @@ namespace Speech_Recog
                 {
                     if (m_waves.Count > 0)
                     {
-                        if (StreamBufferToGooglesAsync(m_waves[0]))
+                        // one try each, so an utterance that fails does not hold up the rest
+                        StreamBufferToGooglesAsync(m_waves[0]);
+                        lock (m_waves)
                         {
-                            lock (m_waves)
-                            {
-                                m_waves.RemoveAt(0);
-                            }
+                            m_waves.RemoveAt(0);
                         }
                     }
                     else
