@@ -52,7 +52,7 @@ namespace Speech_Recog
 
             if (waveInDevices < 1)
             {
-                liveText1.Text = ("No microphone! ... exiting");
+                liveText1.Text = "No microphone! ... exiting";
                 return;
             }
 
@@ -73,7 +73,7 @@ namespace Speech_Recog
             waveBuffer.DiscardOnBufferOverflow = true;
 
             btnPlay.IsEnabled = false;
-            mp1Slider.Value = (int)audioRecorder.MicrophoneLevel;
+            mp1Slider.Value = audioRecorder.MicrophoneLevel;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)] // the timer and the recording thread share these fields
@@ -199,11 +199,11 @@ namespace Speech_Recog
                             {
                                 Console.WriteLine(saidWhat);
                                 lastSaid = saidWhat;
-                                Dispatcher.Invoke(new Action(() =>
+                                Dispatcher.Invoke(() =>
                                 {
                                     liveText1.Text += saidWhat + " \r\n";
                                     liveText1.ScrollToEnd();
-                                }));
+                                });
                             }
                         }
                     }
