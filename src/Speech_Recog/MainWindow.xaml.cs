@@ -59,7 +59,7 @@ namespace Speech_Recog
             audioRecorder.SampleAggregator.MaximumCalculated += OnRecorderMaximumCalculated;
 
             // store list of mic names
-            for (int waveInDevice = 0; waveInDevice < WaveIn.DeviceCount; waveInDevice++)
+            for (int waveInDevice = 0; waveInDevice < waveInDevices; waveInDevice++)
             {
                 WaveInCapabilities deviceInfo = WaveIn.GetCapabilities(waveInDevice);
                 recordingDevices.Add(deviceInfo.ProductName);
