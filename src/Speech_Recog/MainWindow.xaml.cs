@@ -146,7 +146,7 @@ namespace Speech_Recog
             }
         }
 
-        private bool StreamBufferToGooglesAsync(byte[] buf)
+        private bool StreamBufferToGoogle(byte[] buf)
         {
             var speech = SpeechClient.Create();
             var streamingCall = speech.StreamingRecognize();
@@ -283,14 +283,14 @@ namespace Speech_Recog
             // start worker thread
             Thread oThread = new Thread(new ThreadStart(() =>
             {
-                StreamBufferToGooglesAsync(File.ReadAllBytes("first.dat"));
+                StreamBufferToGoogle(File.ReadAllBytes("first.dat"));
 
                 for (;;)
                 {
                     if (m_waves.Count > 0)
                     {
                         // one try each, so an utterance that fails does not hold up the rest
-                        StreamBufferToGooglesAsync(m_waves[0]);
+                        StreamBufferToGoogle(m_waves[0]);
                         lock (m_waves)
                         {
                             m_waves.RemoveAt(0);
